@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -72,6 +73,20 @@ namespace IPodFlashRestore.Tests
             Until(delegate { return Dialog() == null; });
         }
         public void Idle() { Until(delegate { return !Busy; }); }
+        public void Type(string text) { Do(delegate { All(Form).OfType<TextBox>().First(t => t.Visible).Text = text; }); Thread.Sleep(50); }
+
+        // Runs the iPod stand-in (stubs/ipod) against this run's simulated machine.
+        public string Ipod(params string[] args)
+        {
+            ProcessStartInfo info = new ProcessStartInfo(Path.Combine(Stubs, "ipod"), string.Join(" ", args)) { UseShellExecute = false, RedirectStandardOutput = true };
+            using (Process process = Process.Start(info))
+            {
+                string output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                Assert.True(process.ExitCode == 0, output);
+                return output;
+            }
+        }
 
         public void Until(Func<bool> condition, bool onUi = true)
         {

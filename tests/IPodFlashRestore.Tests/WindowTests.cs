@@ -33,15 +33,37 @@ namespace IPodFlashRestore.Tests
         }
 
         [Fact]
-        public void BackReturnsToTheChoicePage()
+        public void BackStepsBackUntilARestoreHasStarted()
         {
             using (App app = new App())
             {
+                app.Ipod("attach");
                 app.Click("Prepare new storage");
-                app.Idle();
+                app.Click("Use this iPod");
+                app.Until(() => app.Page == 1);
+                app.Click("Back");
                 Assert.Equal(0, app.Page);
                 app.Click("Back");
                 Assert.Equal(5, app.Page);
+
+                app.Click("Fix a restore loop");
+                app.Click("Use this iPod");
+                app.Until(() => app.Page == 7);
+                app.Click("Erase and start over...");
+                app.Click("Back");
+                Assert.Equal(7, app.Page);
+                app.Click("Continue to iTunes");
+                app.Click("Back");
+                Assert.Equal(7, app.Page);
+                app.Click("Back");
+                Assert.Equal(0, app.Page);
+
+                app.Click("Use this iPod");
+                app.Until(() => app.Page == 7);
+                app.Click("Continue to iTunes");
+                app.Click("I started the restore");
+                app.Click("Back");
+                Assert.Equal(2, app.Page);
             }
         }
 
