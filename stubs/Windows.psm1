@@ -3,7 +3,8 @@
 # folder): state.json holds the simulated disks with their partitions, volumes and drive letters; '\\.\PhysicalDriveN'
 # is the sparse image of iPod disk N; volumes/ holds each volume's files, reachable as X:\ paths while it has a letter.
 # It stands in for the Storage cmdlets, Get-CimInstance and Get-StartApps, and, through Start-Process, for format.com
-# (writing a real FAT32 file system with mkfs.fat) and bootsect.exe. Other commands fall through to PowerShell's own.
+# (writing a real FAT32 file system with mkfs.fat) and bootsect.exe; for starting and closing iTunes (stubs/iTunes) and
+# for Explorer's Eject. Other commands fall through to PowerShell's own.
 
 function Read-State {
     if (Test-Path -LiteralPath state.json) { return Get-Content -LiteralPath state.json -Raw | ConvertFrom-Json }
@@ -132,12 +133,44 @@ function Get-StartApps { [pscustomobject]@{ Name = 'iTunes'; AppID = 'AppleInc.i
 
 function Start-Process {
     [CmdletBinding()] param([Parameter(Position = 0)][string]$FilePath, [Parameter(Position = 1)][string[]]$ArgumentList, [switch]$Wait, [switch]$PassThru, [string]$WindowStyle)
-    $code = switch -Regex ($FilePath) {
-        '(?i)\\System32\\format\.com$' { Invoke-Format $ArgumentList }
-        '(?i)\\System32\\bootsect\.exe$' { Invoke-Bootsect $ArgumentList }
-        default { return Microsoft.PowerShell.Management\Start-Process @PSBoundParameters }
+    if ($FilePath -match '\\System32\\(format\.com|bootsect\.exe)$') {
+        $code = if ($Matches[1] -eq 'format.com') { Invoke-Format $ArgumentList } else { Invoke-Bootsect $ArgumentList }
+        if ($PassThru) { [pscustomobject]@{ ExitCode = $code } }
     }
-    if ($PassThru) { [pscustomobject]@{ ExitCode = $code } }
+    elseif ($FilePath -eq 'explorer.exe' -and "$ArgumentList" -eq 'shell:AppsFolder\' + (Get-StartApps).AppID) {
+        # iTunes from the Start menu: the stand-in process named iTunes, its parent left to reap it once it is closed
+        sh -c "('$PSScriptRoot/iTunes' & wait) </dev/null >/dev/null 2>&1 &"
+    }
+    else { Microsoft.PowerShell.Management\Start-Process @PSBoundParameters }
+}
+# A running iTunes stand-in closes when asked, as iTunes does on Windows; .NET on Linux cannot close a main window.
+function Get-Process {
+    [CmdletBinding()] param([Parameter(Position = 0)][string[]]$Name)
+    Microsoft.PowerShell.Management\Get-Process @PSBoundParameters | ForEach-Object {
+        if ($_.ProcessName -eq 'iTunes') { $_ | Add-Member ScriptMethod CloseMainWindow { $this.Kill(); $true } -Force -PassThru } else { $_ }
+    }
+}
+# Explorer (Shell.Application): Namespace(17) is This PC; its item of a mounted drive offers Eject.
+function New-Object {
+    [CmdletBinding()] param([Parameter(Position = 0)][string]$TypeName, [Parameter(Position = 1)][object[]]$ArgumentList, [string]$ComObject)
+    if ($ComObject -ne 'Shell.Application') { return Microsoft.PowerShell.Utility\New-Object @PSBoundParameters }
+    $thisPC = [pscustomobject]@{} | Add-Member ScriptMethod ParseName { param($name) Get-DriveItem $name } -PassThru
+    [pscustomobject]@{ ThisPC = $thisPC } | Add-Member ScriptMethod Namespace { param($folder) if ($folder -eq 17) { $this.ThisPC } } -PassThru
+}
+function Get-DriveItem([string]$name) {
+    if ($name -notmatch '^([A-Za-z]):$' -or !(Select-Partition (Read-State) -Letter $Matches[1])) { return }
+    [pscustomobject]@{ Name = $name } | Add-Member ScriptMethod Verbs {
+        foreach ($verb in '&Open', '&Eject') { [pscustomobject]@{ Name = $verb; Drive = $this.Name[0] } | Add-Member ScriptMethod DoIt { if ($this.Name -eq '&Eject') { Dismount-Drive $this.Drive } } -PassThru }
+    } -PassThru
+}
+# Eject dismounts the volume (its letter goes, the disk stays attached), unless a program has a file open on it.
+function Dismount-Drive([string]$letter) {
+    $state = Read-State
+    $pair = @(Select-Partition $state -Letter $letter)[0]
+    $folder = (Get-VolumeFolder $pair) + '/'
+    if (Get-ChildItem /proc/[0-9]*/fd/* -ErrorAction Ignore | Where-Object { "$($_.LinkTarget)".StartsWith($folder) }) { return }
+    $pair.Partition.DriveLetter = ''
+    Save-State $state
 }
 # format.com X: /FS:FAT32 /Q /A:size /V:label /X /Y
 function Invoke-Format([string[]]$arguments) {

@@ -100,6 +100,7 @@ namespace IPodFlashRestore.Tests
 
         public void Dispose()
         {
+            foreach (int iTunes in ITunes()) Process.GetProcessById(iTunes).Kill();
             if (Form.IsDisposed) return;
             try { Idle(); }
             finally
@@ -109,6 +110,14 @@ namespace IPodFlashRestore.Tests
             }
         }
 
+        // The iTunes stand-ins running, by their process name (Mono's ProcessName is the script's interpreter).
+        public static int[] ITunes()
+        {
+            var found = new System.Collections.Generic.List<int>();
+            foreach (string process in Directory.GetDirectories("/proc"))
+                try { if (File.ReadAllText(process + "/comm").Trim() == "iTunes") found.Add(int.Parse(Path.GetFileName(process))); } catch (IOException) { }
+            return found.ToArray();
+        }
         private Form Dialog() { return On(delegate { return Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != Form && f.Visible); }); }
         private static System.Collections.Generic.IEnumerable<Control> All(Control root)
         {

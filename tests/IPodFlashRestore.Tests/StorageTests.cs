@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using Xunit;
 
@@ -122,7 +123,8 @@ namespace IPodFlashRestore.Tests
                 app.Idle();
                 Assert.Contains("\"Phase\":\"RepairSucceeded\"", File.ReadAllText(app.CheckpointPath));
                 Assert.Equal(new byte[] { 0xEB, 0xFE }, BootCode(app));
-                Assert.True(app.Shows("REPAIR COMPLETE\r\nEJECT THE IPOD IN WINDOWS"));
+                Assert.True(app.Shows("IPOD EJECTED\r\nUNPLUG THE IPOD NOW"));
+                Assert.False(Directory.Exists(Path.Combine(app.Folder, "state", "D:\\")));
 
                 app.Click("I unplugged and reconnected");
                 app.Ipod("unplug");
@@ -144,9 +146,17 @@ namespace IPodFlashRestore.Tests
                 File.WriteAllText(app.CheckpointPath, "{\"Serial\":\"" + Serial + "\",\"Size\":\"4294967296\",\"Phase\":\"RepairSucceeded\",\"Version\":\"1.1.4\"}");
                 app.Click("Fix a restore loop");
                 app.Click("Use this iPod");
-                app.Click("Resume eject");
-                app.Until(() => app.Page == 3);
-                Assert.True(app.Shows("REPAIR COMPLETE\r\nEJECT THE IPOD IN WINDOWS"));
+                using (File.Create(Path.Combine(app.Folder, "state", "volumes", "1-2", "iPod_Control", "Device", "SysInfo")))
+                {
+                    app.Click("Resume eject");
+                    app.Until(() => app.Page == 3);
+                    app.Idle();
+                    Assert.True(app.Shows("REPAIR COMPLETE\r\nEJECT THE IPOD IN WINDOWS"));
+                }
+                app.Click("Retry eject");
+                app.Idle();
+                Assert.True(app.Shows("IPOD EJECTED\r\nUNPLUG THE IPOD NOW"));
+                Assert.False(app.Shows("Retry eject"));
                 Assert.Equal(new byte[2], BootCode(app));
             }
         }
@@ -156,6 +166,27 @@ namespace IPodFlashRestore.Tests
             byte[] code = new byte[2];
             using (FileStream image = File.OpenRead(Path.Combine(app.Folder, "state", "\\\\.\\PhysicalDrive1"))) image.Read(code, 0, 2);
             return code;
+        }
+
+        [Fact]
+        public void OpenAndRestartITunesStartTheStoreApp()
+        {
+            using (App app = new App())
+            {
+                app.Ipod("attach");
+                app.Click("Fix a restore loop");
+                app.Click("Use this iPod");
+                app.Click("Continue to iTunes");
+                app.Click("Open iTunes");
+                app.Idle();
+                Assert.Equal("iTunes is open. Select your iPod there.", app.Status);
+                int first = App.ITunes().Single();
+                app.Click("Restart iTunes");
+                app.Answer("Yes");
+                app.Idle();
+                Assert.Equal("iTunes is open. Select your iPod there.", app.Status);
+                Assert.NotEqual(first, App.ITunes().Single());
+            }
         }
     }
 }
