@@ -413,9 +413,10 @@ namespace IPodFlashRestore
                 else { ShowPage(1); SetStatus("Storage needs preparation. Review the erase confirmation.", blue); }
                 return;
             }
-            resumeEject.Visible = restored && HasRepairCheckpoint();
+            bool resume = restored && HasRepairCheckpoint();
+            resumeEject.Visible = resume;
             inspectionText.Text = restored ? "An iTunes-style restore layout is present. You can continue without erasing. Confirm that iTunes has finished before applying the workaround." : prepared ? "Prepared storage is present. Continue to iTunes without erasing again, and perform its restore." : "No eligible restored layout was found. You can try iTunes first or explicitly erase and prepare the storage.";
-            if (resumeEject.Visible) inspectionText.Text = "A successful repair was saved for this iPod and its restored layout is still present. Resume eject without repeating preparation or repair.";
+            if (resume) inspectionText.Text = "A successful repair was saved for this iPod and its restored layout is still present. Resume eject without repeating preparation or repair.";
             ShowPage(7);
             SetStatus("Inspection complete. No storage changes were made.", blue);
         }

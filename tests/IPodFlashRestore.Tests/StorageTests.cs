@@ -146,6 +146,8 @@ namespace IPodFlashRestore.Tests
                 File.WriteAllText(app.CheckpointPath, "{\"Serial\":\"" + Serial + "\",\"Size\":\"4294967296\",\"Phase\":\"RepairSucceeded\",\"Version\":\"1.1.4\"}");
                 app.Click("Fix a restore loop");
                 app.Click("Use this iPod");
+                app.Until(() => app.Page == 7);
+                Assert.StartsWith("A successful repair was saved for this iPod", app.Field<Label>("inspectionText").Text);
                 using (File.Create(Path.Combine(app.Folder, "state", "volumes", "1-2", "iPod_Control", "Device", "SysInfo")))
                 {
                     app.Click("Resume eject");
