@@ -18,7 +18,9 @@ namespace IPodFlashRestore.Tests
     {
         public static readonly string Stubs = FindStubs();
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "ipod-flash-test-" + Guid.NewGuid().ToString("N"));
+        public static readonly string LogPath = Path.Combine(Path.GetTempPath(), "iPod-Flash-Restore.log");
         public readonly MainForm Form;
+        private readonly long logStart = File.Exists(LogPath) ? new FileInfo(LogPath).Length : 0;
         // Mono posts async continuations to the first UI thread, so every run of Main shares one.
         private static readonly BlockingCollection<string[]> starts = new BlockingCollection<string[]>();
 
@@ -42,6 +44,10 @@ namespace IPodFlashRestore.Tests
             Until(delegate { return Form.Visible; });
         }
 
+        public string LogOfThisRun
+        {
+            get { byte[] log = File.Exists(LogPath) ? File.ReadAllBytes(LogPath) : new byte[0]; return System.Text.Encoding.UTF8.GetString(log, (int)logStart, log.Length - (int)logStart); }
+        }
         public string CheckpointPath { get { return Path.Combine(Folder, "data", "iPodFlashRestore", "checkpoint.json"); } }
         public string Status { get { return On(delegate { return Field<Label>("statusText").Text; }); } }
         public int Page { get { return On(delegate { return Field<int>("currentPage"); }); } }

@@ -97,7 +97,7 @@ namespace IPodFlashRestore.Tests
                 app.Idle();
                 Assert.Equal(0, app.Page);
                 Assert.Equal("The operation could not finish. Keep the iPod connected; save the support log.", app.Status);
-                Assert.Contains("The iPod identity changed.", File.ReadAllText(Path.Combine(Path.GetTempPath(), "iPod-Flash-Restore.log")));
+                Assert.Contains("The iPod identity changed.", app.LogOfThisRun);
             }
         }
 
@@ -163,13 +163,6 @@ namespace IPodFlashRestore.Tests
             }
         }
 
-        private static byte[] BootCode(App app)
-        {
-            byte[] code = new byte[2];
-            using (FileStream image = File.OpenRead(Path.Combine(app.Folder, "state", "\\\\.\\PhysicalDrive1"))) image.Read(code, 0, 2);
-            return code;
-        }
-
         [Fact]
         public void OpenAndRestartITunesStartTheStoreApp()
         {
@@ -189,6 +182,13 @@ namespace IPodFlashRestore.Tests
                 Assert.Equal("iTunes is open. Select your iPod there.", app.Status);
                 Assert.NotEqual(first, App.ITunes().Single());
             }
+        }
+
+        private static byte[] BootCode(App app)
+        {
+            byte[] code = new byte[2];
+            using (FileStream image = File.OpenRead(Path.Combine(app.Folder, "state", "\\\\.\\PhysicalDrive1"))) image.Read(code, 0, 2);
+            return code;
         }
     }
 }

@@ -5,8 +5,6 @@ namespace IPodFlashRestore.Tests
 {
     public class WindowTests
     {
-        private static readonly string LogPath = Path.Combine(Path.GetTempPath(), "iPod-Flash-Restore.log");
-
         [Fact]
         public void StartOpensTheChoicePage()
         {
@@ -21,15 +19,14 @@ namespace IPodFlashRestore.Tests
         [Fact]
         public void PreviewShowsThePageWithoutWritingLogOrCheckpoint()
         {
-            long before = File.Exists(LogPath) ? new FileInfo(LogPath).Length : 0;
             using (App app = new App("--preview", "3"))
             {
                 Assert.Equal(3, app.Page);
                 Assert.True(app.Shows("Repair, unplug, and reboot"));
                 Assert.True(app.Shows("IPOD EJECTED\r\nUNPLUG THE IPOD NOW"));
                 Assert.False(File.Exists(app.CheckpointPath));
+                Assert.Equal("", app.LogOfThisRun);
             }
-            Assert.Equal(before, File.Exists(LogPath) ? new FileInfo(LogPath).Length : 0);
         }
 
         [Fact]
@@ -76,7 +73,8 @@ namespace IPodFlashRestore.Tests
                 app.Click("Help / Save support log");
                 app.Answer("Save", saved);
                 app.Until(() => File.Exists(saved), false);
-                Assert.Contains("Started version 1.1.4.", File.ReadAllText(saved));
+                Assert.Contains("Started version 1.1.4.", app.LogOfThisRun);
+                Assert.Equal(File.ReadAllText(App.LogPath), File.ReadAllText(saved));
             }
         }
 
