@@ -592,7 +592,7 @@ if($d.HealthStatus -ne 'Healthy' -or $postPartition.Size -le 1GB){{throw 'Post-r
 $pnp=(Get-CimInstance Win32_DiskDrive|?{{$_.Index -eq $disk.Number}}|select -First 1 -ExpandProperty PNPDeviceID);
 'OK|'+$drive+'|'+$pnp", DetectionCore(), target.Number, PowerShellHost.Quote(target.SerialNumber.Trim()), target.Size);
             ScriptResult result = await Task.Run(delegate { return PowerShellHost.Run(script, true); });
-            string last = System.Linq.Enumerable.LastOrDefault(result.Output.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)) ?? "";
+            string last = result.Output.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries).LastOrDefault() ?? "";
             if (!result.Ok || !last.StartsWith("OK|")) { repairButton.Enabled = true; SetStatus("Repair did not complete. Keep the iPod connected.", red); MessageBox.Show(CleanError(result), "Repair failed", MessageBoxButtons.OK, MessageBoxIcon.Error); return; }
             repaired = true; restoreDrive = last.Split('|')[1]; SaveCheckpoint("RepairSucceeded");
             await EjectAsync();
